@@ -11,15 +11,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public string Name;
+        public BepInPlugin(string guid, string name, string version) => Name = name;
     }
 
     public class BaseUnityPlugin : MonoBehaviour
     {
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; } = new ConfigFile();
-        protected BaseUnityPlugin() { Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name); }
+        protected BaseUnityPlugin() => Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
     }
 }
 
@@ -28,7 +28,7 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         readonly string source;
-        public ManualLogSource(string source) { this.source = source; }
+        public ManualLogSource(string source) => this.source = source;
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);

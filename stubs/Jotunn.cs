@@ -23,7 +23,7 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public RequirementConfig(string item, int amount, int amountPerLevel, bool recover) { Item = item; Amount = amount; }
+        public RequirementConfig(string item, int amount, int amountPerLevel, bool recover) => (Item, Amount) = (item, amount);
     }
 
     public static class PieceTables { public const string Hammer = "Hammer"; }

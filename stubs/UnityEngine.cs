@@ -57,23 +57,12 @@ namespace UnityEngine
             return go;
         }
 
+        // A game object leaves its parent; a component leaves its game object.
         public static void DestroyImmediate(Object obj)
         {
-            if (obj is GameObject go)
-            {
-                go.transform.SetParent(null, false);
-                foreach (var c in go.GetComponentsInChildren<Component>(true))
-                {
-                    MonoBehaviour.Send(c, "OnDestroy");
-                    c.destroyed = c.gameObject.destroyed = true;
-                }
-            }
-            else if (obj is Component c)
-            {
-                MonoBehaviour.Send(c, "OnDestroy");
-                c.destroyed = true;
-                if (c is not Transform) c.gameObject.components.Remove(c);
-            }
+            obj.destroyed = true;
+            if (obj is GameObject go) go.transform.SetParent(null, false);
+            else if (obj is Component c) c.gameObject.components.Remove(c);
         }
     }
 
@@ -92,8 +81,7 @@ namespace UnityEngine
         {
             var c = new T { gameObject = this };
             components.Add(c);
-            MonoBehaviour.Send(c, "Awake");
-            return c;
+            return MonoBehaviour.Send(c, "Awake");
         }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
@@ -124,8 +112,11 @@ namespace UnityEngine
     public class MonoBehaviour : Component
     {
         // Calls a message method (Awake, Update, OnDestroy) as the engine does.
-        internal static void Send(Component c, string message) =>
+        internal static T Send<T>(T c, string message) where T : Component
+        {
             c.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(c, null);
+            return c;
+        }
     }
 
     public class Transform : Component
@@ -146,7 +137,6 @@ namespace UnityEngine
             get => parent != null ? parent.rotation * localRotation : localRotation;
             set => localRotation = parent != null ? Quaternion.Inverse(parent.rotation) * value : value;
         }
-        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -173,13 +163,13 @@ namespace UnityEngine
     public struct Vector2
     {
         public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public Vector2(float x, float y) => (this.x, this.y) = (x, y);
     }
 
     public struct Vector3
     {
         public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
         public static Vector3 zero => default;
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
@@ -187,11 +177,10 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public float this[int i] => i == 0 ? x : i == 1 ? y : z;
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator /(Vector3 a, float d) => a * (1f / d);
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 operator +(Vector3 a, Vector3 b) => From(a.N + b.N);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => From(a.N - b.N);
+        public static Vector3 operator *(Vector3 a, float d) => From(a.N * d);
+        public static Vector3 Scale(Vector3 a, Vector3 b) => From(a.N * b.N);
         internal Vector3 Inverse() => new Vector3(1f / x, 1f / y, 1f / z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).N.Length();
         internal N.Vector3 N => new N.Vector3(x, y, z);
@@ -231,13 +220,13 @@ namespace UnityEngine
     public struct Color
     {
         public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a = 1f) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
     }
 
     public struct Color32
     {
         readonly Color color;
-        public Color32(byte r, byte g, byte b, byte a) { color = new Color(r / 255f, g / 255f, b / 255f, a / 255f); }
+        public Color32(byte r, byte g, byte b, byte a) => color = new Color(r / 255f, g / 255f, b / 255f, a / 255f);
         public static implicit operator Color(Color32 c) => c.color;
     }
 
@@ -273,7 +262,7 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Bounds(Vector3 center, Vector3 size) => (this.center, extents) = (center, size * 0.5f);
         public Vector3 size => extents * 2f;
         public Vector3 max => center + extents;
         public void Encapsulate(Vector3 p)
@@ -292,7 +281,7 @@ namespace UnityEngine
     {
         public Material[] sharedMaterials = new Material[0];
         // Seen while it lies in front of the main camera.
-        public bool isVisible => Camera.main != null && N.Vector3.Dot(Camera.main.transform.forward.N, (transform.position - Camera.main.transform.position).N) > 0f;
+        public bool isVisible => Camera.main != null && N.Vector3.Dot((Camera.main.transform.rotation * Vector3.forward).N, (transform.position - Camera.main.transform.position).N) > 0f;
     }
     public class MeshRenderer : Renderer { }
     public class Collider : Component { }

@@ -119,7 +119,7 @@ public class Player : Humanoid
 public class MessageHud
 {
     public static MessageHud instance = new MessageHud();
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool notifyInHud = false, bool showTimer = false) =>
         Console.WriteLine($"[{type}] {text}");
 }

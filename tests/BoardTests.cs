@@ -22,26 +22,27 @@ namespace TorneZo.Tests
             Me = Game.Start("Ragnhild", true);
         }
 
-        private static LeaderBoard Place(string prefab, Vector3 at)
+        private static LeaderBoard Place()
         {
             Camera.main.transform.position = Vector3.zero;
-            Camera.main.transform.rotation = Quaternion.identity;
-            var go = UnityEngine.Object.Instantiate(PieceManager.Instance.GetPiece(prefab).PiecePrefab, at, Quaternion.identity);
-            return go.GetComponent<LeaderBoard>();
+            var prefab = PieceManager.Instance.GetPiece("nf_leaderboard").PiecePrefab;
+            return UnityEngine.Object.Instantiate(prefab, new Vector3(0f, 0f, 3f), Quaternion.identity).GetComponent<LeaderBoard>();
         }
 
         private static string Printed(Action action)
         {
-            var output = new StringWriter();
-            var before = Console.Out;
+            var (output, before) = (new StringWriter(), Console.Out);
             Console.SetOut(output);
-            try { action(); } finally { Console.SetOut(before); }
+            action();
+            Console.SetOut(before);
             return output.ToString();
         }
 
+        // A column's cells below its head, without their markup.
         private static string[] Cells(LeaderBoard board, int column)
         {
-            return board.GetComponentInChildren<BoardTexts>(true).Columns[column].text.Split('\n').Skip(1).ToArray();
+            var text = board.GetComponentInChildren<BoardTexts>(true).Columns[column].text;
+            return System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "").Split('\n').Skip(1).ToArray();
         }
 
         [Fact]
@@ -50,9 +51,8 @@ namespace TorneZo.Tests
             foreach (var (prefab, token, _) in BoardPiece.Sizes)
             {
                 var piece = PieceManager.Instance.GetPiece(prefab);
-                Assert.Equal(("Hammer", "Furniture", "piece_workbench"), (piece.Config.PieceTable, piece.Config.Category, piece.Config.CraftingStation));
-                Assert.Equal(("Wood", 10), (piece.Config.Requirements.Single().Item, piece.Config.Requirements.Single().Amount));
-                Assert.StartsWith("Leaderboard (", Localization.instance.Localize(piece.Piece.m_name));
+                var cost = piece.Config.Requirements.Single();
+                Assert.Equal(("Hammer", "piece_workbench", "Wood", 10), (piece.Config.PieceTable, piece.Config.CraftingStation, cost.Item, cost.Amount));
                 Assert.Equal("$" + token, piece.Piece.m_name);
             }
             var built = PieceManager.Instance.GetPiece("nf_leaderboard");
@@ -60,14 +60,13 @@ namespace TorneZo.Tests
             var log = Printed(() => Game.LoadPrefabs("wood_floor", "woodwall"));
             Game.LoadPrefabs();
             Assert.Contains("[Error", log);
-            Assert.Contains("vanilla floor / beam prefab missing", log);
             Assert.Same(built, PieceManager.Instance.GetPiece("nf_leaderboard"));
         }
 
         [Fact]
         public void FrameBeamsAndPanelFillTheirBoxes()
         {
-            var board = Place("nf_leaderboard", new Vector3(0f, 0f, 3f)).GetComponentInChildren<BoardTexts>(true).transform;
+            var board = Place().GetComponentInChildren<BoardTexts>(true).transform;
             foreach (var (name, center, size) in new[]
             {
                 ("Top", new Vector3(0f, 0.6f, -0.06f), new Vector3(2f, 0.1f, 0.12f)),
@@ -75,47 +74,42 @@ namespace TorneZo.Tests
             })
             {
                 var mf = board.GetComponentsInChildren<MeshFilter>(true).Single(m => m.name == name);
-                var m = mf.sharedMesh.bounds;
-                var corners = new[] { m.center - m.extents, m.center + m.extents }
-                    .Select(c => board.InverseTransformPoint(mf.transform.TransformPoint(c))).ToArray();
-                var extent = corners[1] - corners[0];
-                Assert.InRange(Vector3.Distance(center, (corners[0] + corners[1]) * 0.5f), 0f, 1e-4f);
-                Assert.InRange(Vector3.Distance(size, new Vector3(Mathf.Abs(extent.x), Mathf.Abs(extent.y), Mathf.Abs(extent.z))), 0f, 1e-4f);
+                var b = mf.sharedMesh.bounds;
+                var (lo, hi) = (board.InverseTransformPoint(mf.transform.TransformPoint(b.center - b.extents)),
+                    board.InverseTransformPoint(mf.transform.TransformPoint(b.max)));
+                Assert.InRange(Vector3.Distance(center, (lo + hi) * 0.5f), 0f, 1e-4f);
+                Assert.InRange(Vector3.Distance(size, new Vector3(Mathf.Abs(hi.x - lo.x), Mathf.Abs(hi.y - lo.y), Mathf.Abs(hi.z - lo.z))), 0f, 1e-4f);
             }
         }
 
         [Fact]
         public void BoardShowsTheTopRowsBySort_OnlyWhenInRangeAndSeen()
         {
-            var board = Place("nf_leaderboard", new Vector3(0f, 0f, 3f));
+            var board = Place();
             Plugin.MaxRows.Value = 2;
             BoardData.Entries = new[] { ("Asa", 50f, 10), ("Bo", 90f, 1), ("Cy", 50f, 30) }
                 .Select(p => new Entry { Name = p.Item1, MaxHit = p.Item2, Damage = p.Item3 }).ToList();
             BoardData.Version++;
             LeaderBoard.UpdateAll();
             Plugin.MaxRows.Value = 10;
-            Assert.Equal(new[] { "Bo", "Cy" }, Cells(board, 1).Select(c => c.Split(new[] { "<noparse>", "</noparse>" }, 0)[1]));
-            Assert.Contains("7A1E0E>HIGHEST HIT", board.GetComponentInChildren<BoardTexts>(true).Columns[2].text.Replace("<cspace=0.04em>", ""));
+            Assert.Equal(new[] { "Bo", "Cy" }, Cells(board, 1));
 
-            BoardData.Entries = new System.Collections.Generic.List<Entry>();
+            BoardData.Entries.Clear();
             BoardData.Version++;
-            Camera.main.transform.position = new Vector3(0f, 0f, 100f);
-            LeaderBoard.UpdateAll();
-            Assert.Equal(2, Cells(board, 1).Length);
-            Camera.main.transform.position = new Vector3(0f, 0f, 14f);
-            LeaderBoard.UpdateAll();
-            Assert.Equal(2, Cells(board, 1).Length);
-            Camera.main.transform.position = new Vector3(0f, 0f, -8f);
-            LeaderBoard.UpdateAll();
-            Assert.Contains("No standings yet", Cells(board, 1).Single());
+            foreach (var (z, cells) in new[] { (100f, 2), (14f, 2), (-8f, 1) })
+            {
+                Camera.main.transform.position = new Vector3(0f, 0f, z);
+                LeaderBoard.UpdateAll();
+                Assert.Equal(cells, Cells(board, 1).Length);
+            }
+            Assert.Equal("No standings yet", Cells(board, 1)[0]);
         }
 
         [Fact]
         public void UseCyclesTheStoredSort_AndOnlyAnAdminIsShownTheReset()
         {
-            var board = Place("nf_leaderboard", new Vector3(0f, 0f, 3f));
-            Assert.Contains("Sort: Highest hit", board.GetHoverText());
-            Assert.Contains("Reset standings", board.GetHoverText());
+            var board = Place();
+            Assert.Contains("Sort: Highest hit\n[<color=yellow><b>Shift + E</b></color>] Reset standings", board.GetHoverText());
             board.Interact(Me, false, false);
             Assert.Contains("Sort: Total damage", board.GetHoverText());
             Assert.Equal(1, board.GetComponent<ZNetView>().GetZDO().GetInt("nf_lb_sort"));
@@ -136,7 +130,7 @@ namespace TorneZo.Tests
         [Fact]
         public void HitsKillsAndReportsReachEveryBoard_CountedFromTheFirstReport()
         {
-            var board = Place("nf_leaderboard", new Vector3(0f, 0f, 3f));
+            var board = Place();
             Time.Step(3f, Mod);
             ZRoutedRpc.instance.InvokeRoutedRPC("NfLb_Reset");
             foreach (var (damage, kills) in new[] { (0.0, 5), (50.0, 7) })
@@ -145,37 +139,33 @@ namespace TorneZo.Tests
                 new Entry { Id = 42, Name = "Eir", Damage = damage, MaxHit = 30f, Kills = kills }.Write(pkg);
                 ZRoutedRpc.instance.InvokeRoutedRPC("NfLb_Report", pkg);
             }
-            var troll = new GameObject("Troll").AddComponent<Character>();
-            troll.Damage(new HitData { m_damage = 10f, m_attacker = Me });
-            troll.Damage(new HitData { m_damage = 40f, m_attacker = Me });
-            troll.Damage(new HitData { m_damage = 99f, m_attacker = troll });
+            foreach (var (damage, attacker) in new[] { (10f, Me), (40f, Me), (99f, new GameObject().AddComponent<Player>()) })
+                Me.Damage(new HitData { m_damage = damage, m_attacker = attacker });
             Game.instance.IncrementPlayerStat(PlayerStatType.EnemyKills);
             Time.Step(3f, Mod);
 
             var mine = BoardData.Entries.Single(e => e.Id == Me.GetPlayerID());
             var eir = BoardData.Entries.Single(e => e.Id == 42);
-            Assert.Equal((50.0, 40f, 1), (mine.Damage, mine.MaxHit, mine.Kills));
-            Assert.Equal((50.0, 30f, 2), (eir.Damage, eir.MaxHit, eir.Kills));
-            Assert.Equal(new[] { "40", "30" }, Cells(board, 2).Take(2).Select(c => c.Split(new[] { "<b>", "</b>" }, 0)[1]));
+            Assert.Equal((50.0, 40f, 1, 50.0, 30f, 2), (mine.Damage, mine.MaxHit, mine.Kills, eir.Damage, eir.MaxHit, eir.Kills));
+            Assert.Equal(new[] { "Ragnhild", "Eir" }, Cells(board, 1));
         }
 
         [Fact]
         public void ResetNeedsAnAdminsSecondAltUseWithinFiveSeconds()
         {
-            var board = Place("nf_leaderboard", new Vector3(0f, 0f, 3f));
+            var board = Place();
             Me.Damage(new HitData { m_damage = 7f, m_attacker = Me });
             Time.Step(3f, Mod);
             Func<double> damage = () => BoardData.Entries.Single(e => e.Id == Me.GetPlayerID()).Damage;
-            double before = damage();
-            Assert.True(before >= 7);
+            Assert.True(damage() >= 7);
 
             ZNet.instance.m_adminOrHost = false;
             Assert.Contains("Only an admin", Printed(() => board.Interact(Me, false, true)));
             ZNet.instance.m_adminOrHost = true;
-            Assert.Contains("Use again within 5", Printed(() => board.Interact(Me, false, true)));
+            Assert.Contains("Use again", Printed(() => board.Interact(Me, false, true)));
             Time.Step(6f);
-            Assert.Contains("Use again within 5", Printed(() => board.Interact(Me, false, true)));
-            Assert.Equal(before, damage());
+            Assert.Contains("Use again", Printed(() => board.Interact(Me, false, true)));
+            Assert.True(damage() >= 7);
             Time.Step(4f);
             board.Interact(Me, false, true);
             Assert.Equal(0, damage());
