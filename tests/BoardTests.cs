@@ -155,6 +155,7 @@ namespace TorneZo.Tests
         {
             var board = Place();
             Me.Damage(new HitData { m_damage = 7f, m_attacker = Me });
+            Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
             Time.Step(3f, Mod);
             Func<double> damage = () => BoardData.Entries.Single(e => e.Id == Me.GetPlayerID()).Damage;
             Assert.True(damage() >= 7);
@@ -168,7 +169,7 @@ namespace TorneZo.Tests
             Assert.True(damage() >= 7);
             Time.Step(4f);
             board.Interact(Me, false, true);
-            Assert.Equal(0, damage());
+            Assert.Equal((0.0, 0), (damage(), BoardData.Entries.Single(e => e.Id == Me.GetPlayerID()).Deaths));
         }
     }
 }
