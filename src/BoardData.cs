@@ -34,7 +34,7 @@ namespace TorneZo
                 _reported = false;
             }
             var player = Player.m_localPlayer;
-            if (_rpc == null || player == null || Game.instance == null || Time.time < _nextReport) return;
+            if (player == null || Time.time < _nextReport) return;
 
             var stats = Game.instance.GetPlayerProfile().m_playerStats;
             int kills = (int)stats[PlayerStatType.EnemyKills];
