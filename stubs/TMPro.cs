@@ -5,7 +5,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { Top, TopLeft, TopRight }
     public enum TextOverflowModes { Overflow, Ellipsis }
-    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextWrappingModes { NoWrap }
 
     public class TMP_Text : MonoBehaviour
     {

@@ -251,7 +251,7 @@ namespace UnityEngine
     {
         public static float time;
 
-        // The host's frame: time moves on, then every live behaviour's Update runs.
+        // The host's frame: time moves on, then the given behaviours' Update runs.
         public static void Step(float seconds, params Component[] behaviours)
         {
             time += seconds;
