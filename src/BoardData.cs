@@ -79,9 +79,11 @@ namespace TorneZo
             Publish();
         }
 
-        // Server: the standings restart from every player's current totals.
+        // Server: the standings restart from every player's current totals, when the host or an admin asks.
         private static void RPC_Reset(long sender)
         {
+            var peer = ZNet.instance.GetPeer(sender);
+            if (sender != ZNet.GetUID() && (peer == null || !ZNet.instance.IsAdmin(peer.m_socket.GetHostName()))) return;
             foreach (var e in Players.Values)
             {
                 e.BaseKills = e.Kills;

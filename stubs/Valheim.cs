@@ -52,7 +52,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid();
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void InvokeRPC(string method, params object[] parameters) => ZRoutedRpc.Call(m_functions, method, parameters);
+    public void InvokeRPC(string method, params object[] parameters) => ZRoutedRpc.Call(m_functions, method, parameters, ZNet.GetUID());
 }
 
 public class ZNet
@@ -63,7 +63,14 @@ public class ZNet
     public static long GetUID() => uid;
     public bool IsServer() => m_isServer;
     public bool LocalPlayerIsAdminOrHost() => m_adminOrHost;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<string> m_adminList = new List<string>();
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 }
+
+public interface ISocket { string GetHostName(); }
+public class ZNetPeer { public ISocket m_socket; public long m_uid; }
 
 public class ZRoutedRpc
 {
@@ -72,13 +79,16 @@ public class ZRoutedRpc
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
+    long m_id = ZNet.GetUID();
+    // Calls sent after this come from that peer, as a peer on this machine.
+    public void SetUID(long uid) => m_id = uid;
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
     // The server and everybody are this machine: its handler runs, with a copy of each package as a peer would read it.
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => Call(m_functions, methodName, parameters);
-    internal static void Call(Dictionary<string, Delegate> functions, string method, object[] parameters)
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => Call(m_functions, methodName, parameters, m_id);
+    internal static void Call(Dictionary<string, Delegate> functions, string method, object[] parameters, long sender)
     {
         if (functions.TryGetValue(method, out var f))
-            f.DynamicInvoke(parameters.Select(p => p is ZPackage z ? new ZPackage(z.GetArray()) : p).Prepend(ZNet.GetUID()).ToArray());
+            f.DynamicInvoke(parameters.Select(p => p is ZPackage z ? new ZPackage(z.GetArray()) : p).Prepend(sender).ToArray());
     }
 }
 

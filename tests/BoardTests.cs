@@ -167,9 +167,16 @@ namespace TorneZo.Tests
             Time.Step(6f);
             Assert.Contains("Use again", Printed(() => board.Interact(Me, false, true)));
             Assert.True(damage() >= 7);
+            ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 7, m_socket = new Socket() });
+            ZRoutedRpc.instance.SetUID(7);
+            ZRoutedRpc.instance.InvokeRoutedRPC("NfLb_Reset");
+            ZRoutedRpc.instance.SetUID(ZNet.GetUID());
+            Assert.True(damage() >= 7);
             Time.Step(4f);
             board.Interact(Me, false, true);
             Assert.Equal((0.0, 0), (damage(), BoardData.Entries.Single(e => e.Id == Me.GetPlayerID()).Deaths));
         }
+
+        private class Socket : ISocket { public string GetHostName() => "Steam_7"; }
     }
 }
