@@ -92,7 +92,7 @@ namespace TorneZo
         // framed panel; every dimension is scaled by s.
         private static void Build(string prefabName, string token, float s)
         {
-            float w = 2f * s, h = H * s, frame = Frame * s, depth = FrameDepth * s,
+            float w = W * s, h = H * s, frame = Frame * s, depth = FrameDepth * s,
                 panelDepth = PanelDepth * s, pad = Pad * s;
             float header = HeaderH * s, divider = DividerH * s, unit = Unit * s;
 
@@ -227,7 +227,7 @@ namespace TorneZo
         internal static GameObject BuildVisual(Transform board, GameObject panelSrc, bool turn,
             GameObject beamSrc, int layer, float s)
         {
-            float w = 2f * s, h = H * s, frame = Frame * s, depth = FrameDepth * s;
+            float w = W * s, h = H * s, frame = Frame * s, depth = FrameDepth * s;
             float panelDepth = PanelDepth * s, header = HeaderH * s, divider = DividerH * s;
 
             var visual = new GameObject("Visual") { layer = layer };
@@ -255,7 +255,7 @@ namespace TorneZo
         }
 
         internal static float HeightOf(float scale) { return H * scale; }
-        internal static float WidthOf(float scale) { return 2f * scale; }
+        internal static float WidthOf(float scale) { return W * scale; }
 
         private static TMP_Text MakeText(TMP_Text template, RectTransform parent, string name, float x, float y,
             float w, float h, TextAlignmentOptions align, float size)
