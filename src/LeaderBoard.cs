@@ -150,7 +150,7 @@ namespace TorneZo
             // inner width.
             var cols = new (string Name, float From, float To, TextAlignmentOptions Align)[]
             {
-                ("Rank", 0f, DividerH, TextAlignmentOptions.TopRight),
+                ("Rank", 0f, 0.04f, TextAlignmentOptions.TopRight),
                 ("Name", 0.055f, 0.32f, TextAlignmentOptions.TopLeft),
                 ("MaxDamage", 0.33f, 0.47f, TextAlignmentOptions.TopRight),
                 ("TotalDamage", 0.48f, 0.64f, TextAlignmentOptions.TopRight),
