@@ -116,6 +116,6 @@ namespace TorneZo
             return text + suffix[i];
         }
 
-        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     }
 }
